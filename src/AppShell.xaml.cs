@@ -1,0 +1,23 @@
+using LordeTor.Views;
+using Xamarin.Forms;
+
+namespace LordeTor
+{
+    public partial class AppShell : Xamarin.Forms.Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+            // MainPage is reachable only by route name; it is not one of the tabs.
+            Routing.RegisterRoute("MainPage", typeof(LordeTor.Views.MainPage));
+            
+            // The same color is used for light and dark themes.
+            this.SetAppThemeColor(NavigationPage.BarBackgroundColorProperty, Helpers.Settings.HeaderBackroundColor, Helpers.Settings.HeaderBackroundColor);
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+        }
+    }
+}

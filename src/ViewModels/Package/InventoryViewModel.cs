@@ -1,0 +1,98 @@
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows.Input;
+using Xamarin.Forms;
+using LordeTor.Helpers;
+using LordeTor.Models;
+using LordeTor.Services;
+using LordeTor.Views;
+using LordeTor.Views.Package;
+using ZXing;
+
+namespace LordeTor.ViewModels.Package
+{
+    public class InventoryViewModel : ScannerBaseViewModel
+    {
+        public ObservableCollection<PackageLogItem> packageLogItems { get; set; } = new ObservableCollection<PackageLogItem>();
+        public ObservableCollection<VirtualBox> VirtualBoxes { get; set; } = new ObservableCollection<VirtualBox>();
+        private VirtualBox _selectedBox;
+
+        public InventoryViewModel(IScannerService scannerService) : base(scannerService)
+        {
+            ScanBarcodeEvent += BarcodeReaderEvent;
+            GetData();
+        }
+
+        public bool IsActive { get; set; }
+        public VirtualBox SelectedBox
+        {
+            get { return _selectedBox; }
+            set
+            {
+                _selectedBox = value;
+                NotifyPropertyChanged("SelectedBox");
+            }
+        }
+
+        public async void GetData()
+        {
+            var result = await apiServices.GetVirtualBoxesAsync(Settings.AccessToken);
+            VirtualBoxes = new ObservableCollection<VirtualBox>(result);
+            NotifyPropertyChanged("VirtualBoxes");
+        }
+
+        public void BarcodeReaderEvent()
+        {
+            if (!IsActive)
+                return;
+
+            if (SelectedBox == null)
+            {
+                ((InventoryPage)PagesMethod.GetCurrentPage()).SetDisplayError(Resources.AppResources.Msg_ErrBoxType);
+                return;
+            }
+
+            int count = packageLogItems.Where(c => c.barcode == ScannedBarcodeText).Count();
+            if (count == 0)
+            {
+                var currentPlace = proceduresManager.GetCurrentLocation();
+                var item = new PackageLogItem
+                {
+                    barcode = ScannedBarcodeText,
+                    codeType = SelectedBox.type,
+                    state = 1,
+                    placeString = currentPlace
+                };
+                packageLogItems.Add(item);
+            }
+            else
+            {
+                packageLogItems.Where(c => c.barcode == ScannedBarcodeText).FirstOrDefault().codeType = SelectedBox.type;
+            }
+            GetCount();
+            NotifyPropertyChanged("packageLogItems");
+        }
+
+        public ICommand CloseInventoryCommand => new Command(() => { SendInventoryAsync(); });
+
+        public async void SendInventoryAsync()
+        {
+            await apiServices.PostNewPackageCodesAsync(packageLogItems.ToList(), Settings.AccessToken);
+            packageLogItems.Clear();
+            NotifyPropertyChanged("packageLogItems");
+            IsActive = false;
+            await Application.Current.MainPage.Navigation.PopModalAsync();
+        }
+
+        public void GetCount()
+        {
+            var data = VirtualBoxes.ToList();
+            foreach (var item in data)
+            {
+                item.Count = packageLogItems.Where(c => c.codeType == item.type).ToList().Count();
+            }
+            VirtualBoxes = new ObservableCollection<VirtualBox>(data);
+            NotifyPropertyChanged("VirtualBoxes");
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using ZXing;
+using ZXing.Net.Mobile.Forms;
+using LordeTor.Resources;
+using LordeTor.ViewModels;
+
+namespace LordeTor.Views
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class QRScanner : ContentPage
+	{
+		public QRScanner()
+		{
+			InitializeComponent();
+			DeviceDisplay.KeepScreenOn = true;
+		}
+
+
+        public void scanView_OnScanResultAsync(Result result)
+        {
+            ShowText(result.Text);
+        }
+
+        private void ShowText(string text)
+        {
+            txPoloha.Text = text;
+        }
+    }
+}
