@@ -10,6 +10,8 @@ namespace LordeTor
             InitializeComponent();
             // MainPage is reachable only by route name; it is not one of the tabs.
             Routing.RegisterRoute("MainPage", typeof(LordeTor.Views.MainPage));
+            Routing.RegisterRoute("VirtualBoxPage", typeof(LordeTor.Views.VirtualBoxPage));
+            Routing.RegisterRoute("MenuPage", typeof(LordeTor.Views.MenuPage));
             
             // The same color is used for light and dark themes.
             this.SetAppThemeColor(NavigationPage.BarBackgroundColorProperty, Helpers.Settings.HeaderBackroundColor, Helpers.Settings.HeaderBackroundColor);

@@ -74,6 +74,7 @@ namespace LordeTor.Views
 
         private void CreateCrashButton_Clicked(object sender, EventArgs e)
         {
+            Microsoft.AppCenter.Crashes.Crashes.GenerateTestCrash();
         }
     }
 }

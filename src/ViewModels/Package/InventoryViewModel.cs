@@ -73,6 +73,13 @@ namespace LordeTor.ViewModels.Package
             NotifyPropertyChanged("packageLogItems");
         }
 
+        public void DeleteBarcode(string barcode)
+        {
+            packageLogItems.Remove(packageLogItems.First(c => c.barcode == barcode));
+            GetCount();
+            NotifyPropertyChanged("packageLogItems");
+        }
+
         public ICommand CloseInventoryCommand => new Command(() => { SendInventoryAsync(); });
 
         public async void SendInventoryAsync()

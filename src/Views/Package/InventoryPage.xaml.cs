@@ -20,9 +20,9 @@ namespace LordeTor.Views.Package
 
         private void Remove_Clicked(object sender, System.EventArgs e)
         {
-            // The row's BindingContext is the scanned item; the cast throws for any other type.
-            var _Item = (Models.BarcodeReaded)((MenuItem)sender).BindingContext;
-            (BindingContext as InventoryViewModel).DeleteBarcode(_Item.id);
+            // The row's BindingContext is the scanned item; its barcode is unique among the rows.
+            var _Item = (Models.PackageLogItem)((MenuItem)sender).BindingContext;
+            (BindingContext as InventoryViewModel).DeleteBarcode(_Item.barcode);
         }
 
         public void SetActive()

@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace LordeTor.Views
+{
+    public class NFCPage : ContentPage
+    {
+        public NFCPage()
+        {
+            Title = "NFC reader";
+        }
+    }
+}
