@@ -120,14 +120,10 @@ public static class Ui
     public static bool Settle(int quietMs, int maxMs)
     {
         var start = Now;
-        var completed = ThreadPool.CompletedWorkItemCount;
         while (Now - start < maxMs)
         {
-            if (ThreadPool.CompletedWorkItemCount != completed || ThreadPool.PendingWorkItemCount > 0)
-            {
-                completed = ThreadPool.CompletedWorkItemCount;
+            if (ThreadPool.PendingWorkItemCount > 0)
                 Change(() => { });
-            }
             lock (Gate)
             {
                 if (Queue.Count == 0 && !busy && !dirty && background == 0 && HttpWatch.InFlight == 0
