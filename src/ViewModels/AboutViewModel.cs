@@ -43,7 +43,7 @@ namespace LordeTor.ViewModels
             Settings.Username = string.Empty;
             Settings.Password = string.Empty;
            
-            Application.Current.MainPage.Navigation.PushAsync(new LoginPage());
+            Application.Current.MainPage = new NavigationPage(new LoginPage());
 
         }
     }

@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using LordeTor.Helpers;
+using LordeTor.Models;
+using LordeTor.Services;
 using LordeTor.Stubs.Phone;
 using Xunit;
 
@@ -73,13 +75,18 @@ namespace LordeTor.Tests
         }
 
         /// <summary>The number the screen gives the first element showing the quoted text.</summary>
-        protected int Number(string text)
+        protected int Number(string text) => Find("[a-z ]+\"" + Regex.Escape(text) + "\"");
+
+        /// <summary>The number of the first element whose line matches the pattern after its number.</summary>
+        protected int Find(string pattern)
         {
             var screen = Screen;
-            var match = Regex.Match(screen, "^(\\d+) [a-z ]+\"" + Regex.Escape(text) + "\"", RegexOptions.Multiline);
-            Assert.True(match.Success, "no \"" + text + "\" on screen:\n" + screen);
+            var match = Regex.Match(screen, "^(\\d+) " + pattern, RegexOptions.Multiline);
+            Assert.True(match.Success, "no " + pattern + " on screen:\n" + screen);
             return int.Parse(match.Groups[1].Value);
         }
+
+        protected void Select(string kind, int row) => Do("select " + Find(kind) + " " + row);
 
         protected string Do(string command)
         {
@@ -93,6 +100,37 @@ namespace LordeTor.Tests
         protected void Type(string placeholder, string value) => Do("type " + Number(placeholder) + " " + value);
 
         protected void Answer(string button) => Do("answer " + button);
+
+        /// <summary>What the app writes to the console while the action runs (stand-ins report there).</summary>
+        protected string Console(Action action)
+        {
+            var output = new StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        protected ApiServices Api => new ApiServices();
+
+        /// <summary>A move made on the server as the logged-in user, with its barcodes.</summary>
+        protected MoveItem NewMove(int idType, int idRoute, params string[] barcodes)
+        {
+            var move = new MoveItem { idMove = Guid.NewGuid(), idType = idType, idRoute = idRoute, descr = "Move " + idRoute };
+            Api.PostNewMoveAsync(move, Settings.AccessToken).Wait();
+            foreach (var barcode in barcodes)
+            {
+                Assert.True(Api.PostBarcodeAsync(new BarcodeReaded { barcode = barcode, idMove = move.idMove, Count = 1 }, Settings.AccessToken).Result.Success);
+            }
+            return move;
+        }
 
         /// <summary>Runs the phone in its own process with piped commands, for jobs that end it.</summary>
         protected (int ExitCode, string Output) RunPhoneProcess(params string[] commands)
