@@ -14,8 +14,10 @@ namespace LordeTor.Tests
         [Fact]
         public void J1_Start_ShowsLoginWithoutTokenAndTheShellWithOne()
         {
+            Xamarin.Essentials.Preferences.Remove(nameof(Settings.CultureName));
             Start();
-            Assert.StartsWith("== LoginPage: Login ==", Screen);
+            Assert.StartsWith("== LoginPage: Přihlášení ==", Screen);
+            Settings.CultureName = "English";
             StartLoggedIn();
             Start();
             Assert.StartsWith("== StartPage: Home page ==\ntabs: [Home] Moves Functions About\n", Screen);
