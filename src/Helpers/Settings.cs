@@ -1,6 +1,7 @@
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using LordeTor.ViewModels;
 
 namespace LordeTor.Helpers
 {
@@ -61,28 +62,8 @@ namespace LordeTor.Helpers
         }
 
         /// <summary>
-        /// Same mapping as BaseViewModel.HeaderBacroundColor.
+        /// The company's header colour, as BaseViewModel.HeaderBacroundColor maps it.
         /// </summary>
-        public static Color HeaderBackroundColor
-        {
-            get
-            {
-                switch (BaseCompany)
-                {
-                    case "hu":
-                        {
-                            return Color.Brown;
-                        }
-                    case "test":
-                        {
-                            return Color.DarkOliveGreen;
-                        }
-                    default:
-                        {
-                            return Color.DarkBlue;
-                        }
-                }
-            }
-        }
+        public static Color HeaderBackroundColor => new BaseViewModel().HeaderBacroundColor;
     }
 }

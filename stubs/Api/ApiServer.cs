@@ -35,6 +35,8 @@ public static class ApiServer
 
         string UserOf(HttpContext http) => (string)http.Items["user"];
         Move Find(Guid id) => moves.FirstOrDefault(m => m.IdMove == id);
+        // A move that is unknown or closed can no longer change.
+        IResult Refused(Move move) => move == null ? Results.NotFound(Fail("Unknown move")) : move.IsOpen == 1 ? Results.Conflict(Fail("Move is closed")) : null;
         string TypeName(int idType) => seed.MoveTypes.FirstOrDefault(t => t.Id == idType)?.Name;
         BoxType TypeOf(string barcode) => seed.BoxTypes
             .Where(t => !string.IsNullOrEmpty(t.Barcode) && barcode != null && barcode.StartsWith(t.Barcode, StringComparison.Ordinal))
@@ -124,13 +126,9 @@ public static class ApiServer
                 lock (gate)
                 {
                     var move = Find(request.IdMove);
-                    if (move == null)
+                    if (Refused(move) is IResult refused)
                     {
-                        return Results.NotFound(Fail("Unknown move"));
-                    }
-                    if (move.IsOpen == 1)
-                    {
-                        return Results.Conflict(Fail("Move is closed"));
+                        return refused;
                     }
                     move.IsOpen = 10;
                     move.SetterName = UserOf(http);
@@ -142,13 +140,9 @@ public static class ApiServer
                 lock (gate)
                 {
                     var move = Find(request.IdMove);
-                    if (move == null)
+                    if (Refused(move) is IResult refused)
                     {
-                        return Results.NotFound(Fail("Unknown move"));
-                    }
-                    if (move.IsOpen == 1)
-                    {
-                        return Results.Conflict(Fail("Move is closed"));
+                        return refused;
                     }
                     var pin = pins.FirstOrDefault(p => p.Pin == request.Pin && !p.Used && p.Expiration > DateTime.Now);
                     if (pin == null)
@@ -166,14 +160,14 @@ public static class ApiServer
                 lock (gate)
                 {
                     var old = Find(request.IdMove);
-                    if (old == null)
-                    {
-                        return Results.NotFound(Fail("Unknown move"));
-                    }
                     var id = request.IdMoveNew == Guid.Empty ? Guid.NewGuid() : request.IdMoveNew;
-                    if (old.IsOpen == 1 || Find(id) != null)
+                    if (Refused(old) is IResult refused)
                     {
-                        return Results.Conflict(Fail(old.IsOpen == 1 ? "Move is closed" : "Move exists"));
+                        return refused;
+                    }
+                    if (Find(id) != null)
+                    {
+                        return Results.Conflict(Fail("Move exists"));
                     }
                     var user = UserOf(http);
                     var move = new Move { IdMove = id, IdType = 1, IdRoute = old.IdRoute, Descr = request.Descr, Created = DateTime.Now, TypeName = TypeName(1), RouteName = old.RouteName, CreatorName = user, SetterName = user, PlaceString = request.PlaceString };
