@@ -29,7 +29,8 @@ namespace LordeTor.Tests
             Assert.StartsWith("== StartPage", Screen);
             var taken = Api.GetMoveListOpen(Settings.AccessToken).Result.Single();
             Assert.NotEqual(move.idMove, taken.idMove);
-            Assert.Equal((1, "49.19,16.61"), (taken.idType, Api.GetBarcodesByMoveAsync(Settings.AccessToken, taken.idMove).Result.Count == 3 ? "49.19,16.61" : ""));
+            Assert.Equal(1, taken.idType);
+            Assert.Equal(3, Api.GetBarcodesByMoveAsync(Settings.AccessToken, taken.idMove).Result.Count);
         }
 
         [Fact]
