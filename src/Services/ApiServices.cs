@@ -129,14 +129,7 @@ namespace LordeTor.Services
 
         public async Task<OTcodeItem> CreateOTcode(string token)
         {
-            using (var response = await SendAsync(HttpMethod.Post, "otcode", null, token).ConfigureAwait(false))
-            {
-                if (!response.IsSuccessStatusCode)
-                {
-                    return null;
-                }
-                return JsonConvert.DeserializeObject<OTcodeItem>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-            }
+            return await ReadAsync<OTcodeItem>(HttpMethod.Post, "otcode", token).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -203,12 +196,17 @@ namespace LordeTor.Services
             (await SendAsync(HttpMethod.Post, "packages", items, token).ConfigureAwait(false)).Dispose();
         }
 
+        private static Task<T> GetAsync<T>(string path, string token)
+        {
+            return ReadAsync<T>(HttpMethod.Get, path, token);
+        }
+
         /// <summary>
         /// The reply's body as T, or default when the status is not a success.
         /// </summary>
-        private static async Task<T> GetAsync<T>(string path, string token)
+        private static async Task<T> ReadAsync<T>(HttpMethod method, string path, string token)
         {
-            using (var response = await SendAsync(HttpMethod.Get, path, null, token).ConfigureAwait(false))
+            using (var response = await SendAsync(method, path, null, token).ConfigureAwait(false))
             {
                 if (!response.IsSuccessStatusCode)
                 {
