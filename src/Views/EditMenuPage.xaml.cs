@@ -58,8 +58,8 @@ namespace LordeTor.Views
                     pgMeter.Progress = (double)_countSeconds / (double)_defaultSeconds;
                     _runTimer = _countSeconds >= 0;
                     pgMeter.IsVisible = _runTimer;
-                    HideQR.IsVisible = _runTimer;
-                    codeValue.IsVisible = _runTimer;
+                    HideQR.IsVisible = _runTimer && HideQR.IsVisible;
+                    codeValue.IsVisible = _runTimer && codeValue.IsVisible;
                     PINlabel.IsVisible = _runTimer;
                     return _runTimer;
                 });

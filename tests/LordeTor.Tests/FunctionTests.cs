@@ -105,6 +105,7 @@ namespace LordeTor.Tests
             Assert.DoesNotContain(pin, Screen);
             Tap(AppResources.Func_GenQr);
             Tap(AppResources.Func_HideQr);
+            Do("wait 2");
             Assert.DoesNotContain("qr ", Screen);
         }
 

@@ -31,6 +31,7 @@ namespace LordeTor.Tests
             Environment.SetEnvironmentVariable("LORDETOR_PREFS", Path.Combine(Folder, "prefs.json"));
             Environment.SetEnvironmentVariable("LORDETOR_PRINTER_DIR", Folder);
             Environment.SetEnvironmentVariable("LORDETOR_LOCATION", "49.19,16.61");
+            Environment.SetEnvironmentVariable("LORDETOR_PRINTERS", "ZQ520-Sklad=AC:3F:A4:10:20:30;ZQ630-Expedice=AC:3F:A4:40:50:60");
             // The server runs in its own process, so that its threads don't keep the phone from settling.
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
