@@ -48,11 +48,15 @@ namespace LordeTor
                 // at 09:45 UTC.
                 if (Settings.AccessTokenExpirationDate < DateTime.UtcNow.AddHours(1))
                 {
+                    // The login page stays until the new login shows the Shell.
+                    MainPage = new NavigationPage(new LoginPage());
                     var login = new LoginViewModel(Scanner);
                     login.LoginCommand.Execute(null);
                 }
-
-                MainPage = new AppShell();
+                else
+                {
+                    MainPage = new AppShell();
+                }
             }
             else if(!string.IsNullOrEmpty(Settings.Username) && !string.IsNullOrEmpty(Settings.Password))
             {

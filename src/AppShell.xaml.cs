@@ -14,7 +14,7 @@ namespace LordeTor
             Routing.RegisterRoute("MenuPage", typeof(LordeTor.Views.MenuPage));
             
             // The same color is used for light and dark themes.
-            this.SetAppThemeColor(NavigationPage.BarBackgroundColorProperty, Helpers.Settings.HeaderBackroundColor, Helpers.Settings.HeaderBackroundColor);
+            this.SetAppThemeColor(Shell.BackgroundColorProperty, Helpers.Settings.HeaderBackroundColor, Helpers.Settings.HeaderBackroundColor);
         }
 
         protected override void OnAppearing()

@@ -191,9 +191,12 @@ namespace LordeTor.Services
             return await GetAsync<List<VirtualBox>>("boxes/move/" + idMove, token).ConfigureAwait(false) ?? new List<VirtualBox>();
         }
 
-        public async Task PostNewPackageCodesAsync(List<PackageLogItem> items, string token)
+        public async Task<bool> PostNewPackageCodesAsync(List<PackageLogItem> items, string token)
         {
-            (await SendAsync(HttpMethod.Post, "packages", items, token).ConfigureAwait(false)).Dispose();
+            using (var response = await SendAsync(HttpMethod.Post, "packages", items, token).ConfigureAwait(false))
+            {
+                return response.IsSuccessStatusCode;
+            }
         }
 
         private static Task<T> GetAsync<T>(string path, string token)

@@ -65,16 +65,24 @@ namespace LordeTor.ViewModels
         }
 
         /// <summary>
-        /// Overload without movement id or count, and the caller gets no response back.
+        /// Overload without movement id or count, and the caller gets no response back; a failed
+        /// post goes to App Center.
         /// </summary>
-        public  async void AddBarcodeAsync(string barcode)
+        public  async Task AddBarcodeAsync(string barcode)
         {
             Console.WriteLine($"Chystám položku: {DateTime.Now}");
             string place = proceduresManager.GetCurrentLocation();
             var bar = new BarcodeReaded() { barcode = barcode, created = DateTime.Now, placeString = place, deviceID = CrossDeviceInfo.Current.Id };
             Console.WriteLine("Odesílám BARCODE: " + barcode);
             Console.WriteLine($"Odesílám do API: {DateTime.Now}");
-            await apiServices.PostBarcodeAsync(bar, Settings.AccessToken);
+            try
+            {
+                await apiServices.PostBarcodeAsync(bar, Settings.AccessToken);
+            }
+            catch (Exception ex)
+            {
+                Crashes.TrackError(ex);
+            }
             Console.WriteLine($"Končím API: {DateTime.Now}");
 
         }
@@ -113,7 +121,7 @@ namespace LordeTor.ViewModels
 
 
 
-                Crashes.TrackError(new HttpRequestException(), properties);
+                Crashes.TrackError(ex, properties);
                 ret.Success = false;
                 ret.Message = AppResources.Msg_ErrSend;
             }

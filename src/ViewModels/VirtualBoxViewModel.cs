@@ -76,8 +76,8 @@ namespace LordeTor.ViewModels
 
         private void ClickCommand(VirtualBox box)
         {
+            // The SelectedBox setter sends the box's barcode.
             SelectedBox = box;
-            AddBarcodeAsync(box.barcode);
             NotifyPropertyChanged("SelectedBox");
         }
 
@@ -89,9 +89,9 @@ namespace LordeTor.ViewModels
             GetData();
         }
 
-        public void BarcodeReaderEvent()
+        public async void BarcodeReaderEvent()
         {
-            AddBarcodeAsync(ScannedBarcodeText);
+            await AddBarcodeAsync(ScannedBarcodeText);
             GetBarcodesAsync();
         }
 

@@ -51,6 +51,12 @@ namespace LordeTor.Views
                 await scrollView.ScrollToAsync(PINlabel, ScrollToPosition.Start, true);
                 _countSeconds = _defaultSeconds;
                 PINlabel.Text = ret.Pin.ToString();
+                if (_runTimer)
+                {
+                    // The running countdown starts again from the new code.
+                    return;
+                }
+                _runTimer = true;
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                 {
                     _countSeconds--;

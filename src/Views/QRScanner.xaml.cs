@@ -20,7 +20,8 @@ namespace LordeTor.Views
 
         public void scanView_OnScanResultAsync(Result result)
         {
-            ShowText(result.Text);
+            // The camera reports on its own thread; the label is changed on the UI thread.
+            Device.BeginInvokeOnMainThread(() => ShowText(result.Text));
         }
 
         private void ShowText(string text)

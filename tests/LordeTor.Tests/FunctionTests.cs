@@ -40,6 +40,9 @@ namespace LordeTor.Tests
             Tap(AppResources.Main_Inbound);
             Do("camera not-a-move");
             Assert.EndsWith("alert \"Err\": \"" + AppResources.Msg_ErrUnk + "\" [" + AppResources.Msg_Close + "]\n", Screen);
+            Answer(AppResources.Msg_Close);
+            Do("pick " + Number(AppResources.NewOut_InpMove) + " 1");
+            Assert.Contains("picker \"" + AppResources.NewOut_InpMove + "\": Outbound | [Inbound]\n", Screen);
         }
 
         [Fact]
@@ -52,6 +55,8 @@ namespace LordeTor.Tests
             Assert.Equal(("ZQ630-Expedice", "AC:3F:A4:40:50:60"), (Settings.PrinterName, Settings.PrinterBTadress));
             Answer("OK");
             Assert.StartsWith("== StartPage", Screen);
+            Do("scan ZQ520-Sklad");
+            Assert.Equal("ZQ630-Expedice", Settings.PrinterName);
             Tap(AppResources.PrtLb_GetPrt);
             Do("scan ZQ999");
             Assert.EndsWith("alert \"Error\": \"Printer is not avaible\" [OK]\n", Screen);
@@ -89,6 +94,32 @@ namespace LordeTor.Tests
             var sent = new HttpClient().SendAsync(request).Result.Content.ReadAsStringAsync().Result;
             Assert.Matches("X1.*X3", sent);
             Assert.DoesNotContain("X2", sent);
+        }
+
+        [Fact]
+        public void J19_PackageInventory_KeepsTheRowsWhenTheServerFails()
+        {
+            StartLoggedIn();
+            Do("tab 2");
+            Tap(AppResources.Func_LoadPack);
+            Select("collection", 0);
+            Do("scan X1");
+            Settings.AccessToken = "expired";
+            Tap("Uzavřít a odeslat");
+            Assert.EndsWith("alert \"Error\": \"" + AppResources.Msg_ErrSend + "\" [OK]\n", Screen);
+            Answer("OK");
+            Server.Kill();
+            Server.WaitForExit();
+            Tap("Uzavřít a odeslat");
+            Assert.EndsWith("alert \"Error\": \"" + AppResources.Msg_ErrSend + "\" [OK]\n", Screen);
+            Answer("OK");
+            Do("tab 1");
+            Assert.StartsWith("== InventoryPage", Screen);
+            Assert.Contains("0) X1 | 1  {More, Delete}\n", Screen);
+            Start();
+            Do("tab 2");
+            Tap(AppResources.Func_LoadPack);
+            Assert.EndsWith("alert \"Error\": \"" + AppResources.Msg_ErrUnk + "\" [OK]\n", Screen);
         }
 
         [Fact]

@@ -31,6 +31,10 @@ namespace LordeTor.Tests
             Tap("Save");
             Assert.EndsWith("alert \"Error\": \"" + AppResources.Msg_InpItems + "\" [OK]\n", Screen);
             Answer("OK");
+            Type("Enter a description", "Without a route");
+            Tap("Save");
+            Assert.EndsWith("alert \"Error\": \"" + AppResources.Msg_InpItems + "\" [OK]\n", Screen);
+            Answer("OK");
             Do("pick " + Number("Select route") + " 1");
             Assert.Contains("entry \"Enter a description\" = \"Outbound Praha - Ostrava " + Today + "\"", Screen);
             Tap("Save");
@@ -203,7 +207,7 @@ namespace LordeTor.Tests
         public void J16_CloseByPin_TakesTheOtherPhonesPin()
         {
             StartLoggedIn();
-            NewMove(0, 3);
+            var move = NewMove(0, 3);
             OpenMove(0, "0");
             Tap(AppResources.Exp2_PinSave);
             Tap(AppResources.QrDet_Save);
@@ -213,6 +217,8 @@ namespace LordeTor.Tests
             Tap(AppResources.QrDet_Save);
             Assert.EndsWith("alert \"Error\": \"" + AppResources.Msg_ErrPin + "!\" [OK]\n", Screen);
             Answer("OK");
+            Do("scan BOX1");
+            Assert.Single(Api.GetBarcodesByMoveAsync(Settings.AccessToken, move.idMove).Result);
             var token = Settings.AccessToken;
             var pin = Api.CreateOTcode(Api.LoginAsync("kovacs", "xVv4RRbIX0uIsOkCWVbbUQ==").Result).Result.Pin;
             Do("type " + Find("entry") + " " + pin);

@@ -75,7 +75,7 @@ namespace LordeTor.ViewModels.Move
         }
 
         public ICommand AddCommand => new Command(async () => {
-            if (SelectedType == null || String.IsNullOrEmpty(description))
+            if (SelectedType == null || SelectedRoute == null || String.IsNullOrEmpty(description))
             {
                 await _page.DisplayAlert(AppResources.Msg_Err, AppResources.Msg_InpItems, AppResources.Msg_Succ);
                 return;

@@ -163,12 +163,14 @@ namespace LordeTor.ViewModels.Move
                         return;
                     }
 
+                    var isOpen = EditMove.isOpen;
                     EditMove.isOpen = 1;
                     EditMove.PIN = pin.Pin.Value;
 
                     var res = await apiServices.CloseMoveItem(EditMove, Settings.AccessToken);
                     if (!res)
                     {
+                        EditMove.isOpen = isOpen;
                         await Application.Current.MainPage.DisplayAlert(AppResources.Msg_Warn, AppResources.Msg_ErrEnd, AppResources.Msg_Succ);
                         return;
                     }
@@ -249,7 +251,7 @@ namespace LordeTor.ViewModels.Move
             get
             {
                 return new Command(
-                    () =>
+                    async () =>
                     {
 
                         if (_selectedBox.maxPcs == null || ItemAmount == null || ItemAmount > _selectedBox.maxPcs || ItemAmount < 1)
@@ -273,7 +275,7 @@ namespace LordeTor.ViewModels.Move
                         }
 
 
-                        var res = AddBarcodeAsync(_selectedBox.barcode, EditMove.idMove, ItemAmount.Value).Result;
+                        var res = await AddBarcodeAsync(_selectedBox.barcode, EditMove.idMove, ItemAmount.Value);
                         if (!res.Success)
                         {
                             ((MoveOverViewPage)(object)parentPage).SetDisplayError(res.Message + "!");
@@ -332,13 +334,13 @@ namespace LordeTor.ViewModels.Move
                 }); }
         }
 
-        public void ClickQRCommand()
+        public async void ClickQRCommand()
         {
             if (IsActive)
             {
                 if (EditMove.isOpen == 0) //pridavat vo fronte ak nie je zavrety move      
                 {
-                    var res = AddBarcodeAsync(Barcode, EditMove.idMove, 1).Result;
+                    var res = await AddBarcodeAsync(Barcode, EditMove.idMove, 1);
                     if (!res.Success)
                     {
                         ((MoveOverViewPage)(object)parentPage).SetDisplayError(res.Message + "!");
@@ -354,10 +356,15 @@ namespace LordeTor.ViewModels.Move
 
         public async Task<bool> CloseMoveItemByPin(int pin)
         {
+            var isOpen = EditMove.isOpen;
             EditMove.PIN = pin;
             EditMove.isOpen = 1;
 
             var res = await apiServices.CloseMoveItem(EditMove, Settings.AccessToken);
+            if (!res)
+            {
+                EditMove.isOpen = isOpen;
+            }
             return res;
         }
 

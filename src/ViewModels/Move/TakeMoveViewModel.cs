@@ -150,6 +150,11 @@ namespace LordeTor.ViewModels.Move
 
         public async void TypeChanged()
         {
+            // A type picked before a move is scanned, or a move without a route, has no route to describe.
+            if (EditMove?.idRoute == null)
+            {
+                return;
+            }
             var reslt = await apiServices.GetRoutes(Settings.AccessToken, EditMove.idRoute.Value);
             EditMove.descr = SelectedType.Name + " " + reslt.FirstOrDefault().description + " " +DateTime.Today.ToString("dd.MM.yyyy");
 

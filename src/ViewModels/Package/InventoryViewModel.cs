@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
@@ -36,9 +37,16 @@ namespace LordeTor.ViewModels.Package
 
         public async void GetData()
         {
-            var result = await apiServices.GetVirtualBoxesAsync(Settings.AccessToken);
-            VirtualBoxes = new ObservableCollection<VirtualBox>(result);
-            NotifyPropertyChanged("VirtualBoxes");
+            try
+            {
+                var result = await apiServices.GetVirtualBoxesAsync(Settings.AccessToken);
+                VirtualBoxes = new ObservableCollection<VirtualBox>(result);
+                NotifyPropertyChanged("VirtualBoxes");
+            }
+            catch (Exception)
+            {
+                await Application.Current.MainPage.DisplayAlert(Resources.AppResources.Msg_Err, Resources.AppResources.Msg_ErrUnk, Resources.AppResources.Msg_Succ);
+            }
         }
 
         public void BarcodeReaderEvent()
@@ -84,7 +92,21 @@ namespace LordeTor.ViewModels.Package
 
         public async void SendInventoryAsync()
         {
-            await apiServices.PostNewPackageCodesAsync(packageLogItems.ToList(), Settings.AccessToken);
+            var sent = false;
+            try
+            {
+                sent = await apiServices.PostNewPackageCodesAsync(packageLogItems.ToList(), Settings.AccessToken);
+            }
+            catch (Exception)
+            {
+                // The server is unreachable: not sent.
+            }
+            if (!sent)
+            {
+                // The rows stay, so the inventory can be sent again.
+                ((InventoryPage)PagesMethod.GetCurrentPage()).SetDisplayError(Resources.AppResources.Msg_ErrSend);
+                return;
+            }
             packageLogItems.Clear();
             NotifyPropertyChanged("packageLogItems");
             IsActive = false;

@@ -42,6 +42,13 @@ namespace LordeTor.Views.Print
             CheckScannedPrinter();
         }
 
+        protected override void OnDisappearing()
+        {
+            // The page is made anew each time it opens, so it leaves the scanner once it closes.
+            _scannerService.OnBarcodeScanned -= _scannerService_OnBarcodeScanned;
+            base.OnDisappearing();
+        }
+
         public void _scannerService_OnBarcodeScanned(object sender, OnBarcodeScannedEventArgs e)
         {
             Device.BeginInvokeOnMainThread(() =>
@@ -187,6 +194,7 @@ namespace LordeTor.Views.Print
             catch (Exception e)
             {
                 DisplayAlert("Error", e.Message, "OK");
+                SetInputEnabled(true);
                 return;
             }
 
