@@ -12,7 +12,6 @@ using Xamarin.Forms;
 using Plugin.DeviceInfo;
 using Microsoft.AppCenter.Crashes;
 using System.Collections.Generic;
-using System.Net.Http;
 using LordeTor.Resources;
 
 namespace LordeTor.ViewModels
