@@ -61,7 +61,7 @@ namespace LordeTor.Views
                 {
                     _countSeconds--;
                     CountLabel.Text = _countSeconds.ToString();
-                    pgMeter.Progress = (double)_countSeconds / (double)_defaultSeconds;
+                    pgMeter.Progress = (double)_countSeconds / _defaultSeconds;
                     _runTimer = _countSeconds >= 0;
                     pgMeter.IsVisible = _runTimer;
                     HideQR.IsVisible = _runTimer && HideQR.IsVisible;

@@ -87,7 +87,7 @@ namespace LordeTor.ViewModels.Move
                     if (!res.Success)
                     {
                         _player.Play();
-                        ((MoveOverViewPage)(object)parentPage).SetDisplayError(res.Message + "!");
+                        ((MoveOverViewPage)parentPage).SetDisplayError(res.Message + "!");
                     }
                     GetBarcodesAsync();
                     GetVirtBoxesData();
@@ -256,7 +256,7 @@ namespace LordeTor.ViewModels.Move
 
                         if (_selectedBox.maxPcs == null || ItemAmount == null || ItemAmount > _selectedBox.maxPcs || ItemAmount < 1)
                         {
-                            var move = (MoveOverViewPage)(object)parentPage;
+                            var move = (MoveOverViewPage)parentPage;
                             if (_selectedBox.maxPcs == null)
                             {
                                 move.SetDisplayError(AppResources.Msg_ErrMaxVal);
@@ -270,7 +270,7 @@ namespace LordeTor.ViewModels.Move
 
                         if (EditMove.isOpen != 0)
                         {
-                            ((MoveOverViewPage)(object)parentPage).SetDisplayError(AppResources.Msg_ErrUnsup);
+                            ((MoveOverViewPage)parentPage).SetDisplayError(AppResources.Msg_ErrUnsup);
                             return;
                         }
 
@@ -278,7 +278,7 @@ namespace LordeTor.ViewModels.Move
                         var res = await AddBarcodeAsync(_selectedBox.barcode, EditMove.idMove, ItemAmount.Value);
                         if (!res.Success)
                         {
-                            ((MoveOverViewPage)(object)parentPage).SetDisplayError(res.Message + "!");
+                            ((MoveOverViewPage)parentPage).SetDisplayError(res.Message + "!");
                             _player.Play();
                         }
                         GetBarcodesAsync();
@@ -343,7 +343,7 @@ namespace LordeTor.ViewModels.Move
                     var res = await AddBarcodeAsync(Barcode, EditMove.idMove, 1);
                     if (!res.Success)
                     {
-                        ((MoveOverViewPage)(object)parentPage).SetDisplayError(res.Message + "!");
+                        ((MoveOverViewPage)parentPage).SetDisplayError(res.Message + "!");
                         _player.Play();
                     }
                     GetBarcodesAsync();

@@ -42,7 +42,7 @@ namespace LordeTor.ViewModels.Move
             {
                 return new Command(async () =>
                 {
-                    var result = (List<MoveItem>) null;
+                    List<MoveItem> result;
                     string token = Settings.AccessToken;
 
 

@@ -61,12 +61,12 @@ namespace LordeTor.Views.Move
         {
             if (string.IsNullOrWhiteSpace(txPIN.Text))
             {
-                await DisplayAlert($"{AppResources.Msg_Err}", AppResources.Msg_NoPin + "!", $"{AppResources.Msg_Succ}");
+                await DisplayAlert(AppResources.Msg_Err, AppResources.Msg_NoPin + "!", AppResources.Msg_Succ);
                 return;
             }
             if (!int.TryParse(txPIN.Text, out int pin) || !await vm.CloseMoveItemByPin(pin))
             {
-                await DisplayAlert($"{AppResources.Msg_Err}", AppResources.Msg_ErrPin + "!", $"{AppResources.Msg_Succ}");
+                await DisplayAlert(AppResources.Msg_Err, AppResources.Msg_ErrPin + "!", AppResources.Msg_Succ);
                 return;
             }
             CloseByPin.IsVisible = false;
@@ -77,7 +77,7 @@ namespace LordeTor.Views.Move
             Device.BeginInvokeOnMainThread(() => //Buggfix, musí se to spustit z jiného vlákna
             {
                 Vibration.Vibrate();
-                DisplayAlert($"{AppResources.Msg_Err}", message, $"{AppResources.Msg_Succ}");
+                DisplayAlert(AppResources.Msg_Err, message, AppResources.Msg_Succ);
             });
 
         }
