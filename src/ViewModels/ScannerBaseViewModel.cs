@@ -54,7 +54,6 @@ namespace LordeTor.ViewModels
             if (result == null)
                 return;
             string barcode = result.Barcode;
-            string symb = result.Symbology;
             // The setter raises the change before ScanBarcodeEvent, so its handlers already see
             // the new text.
             ScannedBarcodeText = barcode;

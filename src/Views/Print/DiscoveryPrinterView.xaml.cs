@@ -62,7 +62,6 @@ namespace LordeTor.Views.Print
                     }
 
                     string searchCode = scannedBarCode.Barcode;
-                    string symbologyCode = scannedBarCode.Symbology;
 
                     ScannedBarcodeText = searchCode;
                     Console.WriteLine("Získávám BARCODE: "+searchCode);
@@ -100,7 +99,7 @@ namespace LordeTor.Views.Print
             {
                 ClearDiscoveredPrinters();
 
-                DiscoveryPrinterView.DiscoveryHandlerImplementation discoveryHandler = new DiscoveryPrinterView.DiscoveryHandlerImplementation(this);
+                var discoveryHandler = new DiscoveryHandlerImplementation(this);
 
                 try
                 {
