@@ -55,9 +55,9 @@ namespace LordeTor.Views
         private void SetCulture(string culture)
         {
             var cultures = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.NeutralCultures).ToList();
-            var cshCulture = cultures.Where(element => element.EnglishName.Contains(culture)).First();
-            System.Threading.Thread.CurrentThread.CurrentUICulture = cshCulture;
-            AppResources.Culture = cshCulture;
+            var cultureInfo = cultures.Where(element => element.EnglishName.Contains(culture)).First();
+            System.Threading.Thread.CurrentThread.CurrentUICulture = cultureInfo;
+            AppResources.Culture = cultureInfo;
             Helpers.Settings.CultureName = culture;
             Application.Current.MainPage = new AppShell();
 

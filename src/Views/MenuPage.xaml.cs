@@ -14,9 +14,9 @@ namespace LordeTor.Views
 
         public async void Button_Clicked_RunNFCAsync(object sender, EventArgs e)
         {
-            NFCPage nFCPage = new NFCPage();
+            NFCPage nfcPage = new NFCPage();
             // Modal push needs no NavigationPage, and each click opens a fresh NFCPage.
-            await Navigation.PushModalAsync(nFCPage);
+            await Navigation.PushModalAsync(nfcPage);
         }
     }
 }

@@ -71,8 +71,8 @@ namespace LordeTor.ViewModels.Move
         public ObservableCollection<MoveDetailBarcode> Barcodes { get; set; } = new ObservableCollection<MoveDetailBarcode>();
         public async void GetBarcodesAsync()
         {
-            var barcodos = await apiServices.GetBarcodesByMoveAsync(Settings.AccessToken, EditMove.idMove);
-            Barcodes = new ObservableCollection<MoveDetailBarcode>(barcodos.OrderByDescending(c => c.created));
+            var barcodes = await apiServices.GetBarcodesByMoveAsync(Settings.AccessToken, EditMove.idMove);
+            Barcodes = new ObservableCollection<MoveDetailBarcode>(barcodes.OrderByDescending(c => c.created));
             NotifyPropertyChanged(nameof(Barcodes));
 
         }
@@ -151,8 +151,8 @@ namespace LordeTor.ViewModels.Move
             {
                 return new Command(async () =>
                 {
-                    var votum = await Application.Current.MainPage.DisplayAlert(AppResources.Msg_Warn, AppResources.Msg_EndConf, AppResources.Msg_AnsYes, AppResources.Msg_AnsNo);
-                    if (!votum)
+                    var confirmed = await Application.Current.MainPage.DisplayAlert(AppResources.Msg_Warn, AppResources.Msg_EndConf, AppResources.Msg_AnsYes, AppResources.Msg_AnsNo);
+                    if (!confirmed)
                     {
                         return;
                     }
@@ -380,10 +380,10 @@ namespace LordeTor.ViewModels.Move
                 {
                     try
                     {
-                        var MG = new PrintManager(parentPage);
-                        MG.EditMove = EditMove;
-                        MG.virtualBoxes = VirtualBoxes.ToList();
-                        var result = MG.PrintTestLabel(PrintManager.ConnectionType.Bluetooth, Settings.PrinterBTadress);
+                        var printManager = new PrintManager(parentPage);
+                        printManager.EditMove = EditMove;
+                        printManager.virtualBoxes = VirtualBoxes.ToList();
+                        var result = printManager.PrintTestLabel(PrintManager.ConnectionType.Bluetooth, Settings.PrinterBTadress);
 
                         if (result)
                         {

@@ -155,8 +155,8 @@ namespace LordeTor.ViewModels.Move
             {
                 return;
             }
-            var reslt = await apiServices.GetRoutes(Settings.AccessToken, EditMove.idRoute.Value);
-            EditMove.descr = SelectedType.Name + " " + reslt.FirstOrDefault().description + " " +DateTime.Today.ToString("dd.MM.yyyy");
+            var routes = await apiServices.GetRoutes(Settings.AccessToken, EditMove.idRoute.Value);
+            EditMove.descr = SelectedType.Name + " " + routes.FirstOrDefault().description + " " +DateTime.Today.ToString("dd.MM.yyyy");
 
 
             OnPropertyChanged(nameof(EditMove));

@@ -21,8 +21,8 @@ namespace LordeTor.Views.Package
         private void Remove_Clicked(object sender, System.EventArgs e)
         {
             // The row's BindingContext is the scanned item; its barcode is unique among the rows.
-            var _Item = (Models.PackageLogItem)((MenuItem)sender).BindingContext;
-            (BindingContext as InventoryViewModel).DeleteBarcode(_Item.barcode);
+            var item = (Models.PackageLogItem)((MenuItem)sender).BindingContext;
+            (BindingContext as InventoryViewModel).DeleteBarcode(item.barcode);
         }
 
         public void SetActive()

@@ -66,11 +66,11 @@ namespace LordeTor.Views.Print
                     ScannedBarcodeText = searchCode;
                     Console.WriteLine("Získávám BARCODE: "+searchCode);
 
-                    var RecordFind = discoveredPrinters.Where(c => c.DeviceName == searchCode).FirstOrDefault();
-                    if (RecordFind != null)
+                    var printer = discoveredPrinters.Where(c => c.DeviceName == searchCode).FirstOrDefault();
+                    if (printer != null)
                     {
-                        Settings.PrinterName = RecordFind.DeviceName;
-                        Settings.PrinterBTadress = RecordFind.Address;
+                        Settings.PrinterName = printer.DeviceName;
+                        Settings.PrinterBTadress = printer.Address;
                         Application.Current.MainPage.Navigation.PopAsync();
                     }
                     else
@@ -134,17 +134,17 @@ namespace LordeTor.Views.Print
             object selectedItem = DiscoveredPrintersListView.SelectedItem;
             if (selectedItem != null)
             {
-                DiscoveredPrinterClass x = (DiscoveredPrinterClass)selectedItem;
+                DiscoveredPrinterClass printer = (DiscoveredPrinterClass)selectedItem;
 
-                Dictionary<string, string> discoveryDataMap = x.DiscoveryDataMap;
+                Dictionary<string, string> discoveryDataMap = printer.DiscoveryDataMap;
 
                 StringBuilder stringBuilder = new StringBuilder();
                 foreach (string attribute in discoveryDataMap.Keys)
                 {
                     stringBuilder.AppendLine(attribute + ": " + discoveryDataMap[attribute]);
                 }
-                Settings.PrinterName = x.DeviceName;
-                Settings.PrinterBTadress = x.Address;
+                Settings.PrinterName = printer.DeviceName;
+                Settings.PrinterBTadress = printer.Address;
                 SetInputEnabled(true);
                 DisplayAlert(AppResources.Msg_Succ, "Tiskárna byla nastavena.", "OK");
                 Application.Current.MainPage.Navigation.PopAsync();
