@@ -23,11 +23,11 @@ namespace LordeTor.ViewModels
         {
             Username = Settings.Username;
             Password = Settings.Password;
-            ScanBarcodeEvent += BarcodeReaderEventAsync;
+            ScanBarcodeEvent += BarcodeReaderEvent;
             NotifyPropertyChanged("isVisibleQR");
         }
 
-        public void BarcodeReaderEventAsync()
+        public void BarcodeReaderEvent()
         {
             Username = ScannedBarcodeText;
             Password = ScannedBarcodeText;

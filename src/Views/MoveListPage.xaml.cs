@@ -17,7 +17,7 @@ namespace LordeTor.Views
         async void ListView_ItemTapped(object sender, ItemTappedEventArgs e)
         {
             MoveList.IsEnabled = false;
-            overViewPage.movelist = e.Item as Models.MoveItem;
+            overViewPage.moveItem = e.Item as Models.MoveItem;
             overViewPage.SetPage();
             await Navigation.PushModalAsync(overViewPage);
         }

@@ -18,7 +18,7 @@ namespace LordeTor.Views
 		}
 
 
-        public void scanView_OnScanResultAsync(Result result)
+        public void scanView_OnScanResult(Result result)
         {
             // The camera reports on its own thread; the label is changed on the UI thread.
             Device.BeginInvokeOnMainThread(() => ShowText(result.Text));

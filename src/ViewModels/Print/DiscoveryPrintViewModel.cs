@@ -11,13 +11,13 @@ namespace LordeTor.ViewModels.Print
     {
         public DiscoveryPrintViewModel(IScannerService scannerService) : base(scannerService)
         {
-            ScanBarcodeEvent += BarcodeReaderEventAsync;
+            ScanBarcodeEvent += BarcodeReaderEvent;
         }
 
         /// <summary>
         /// Looks among the printers in range for the one whose name was scanned.
         /// </summary>
-        public void BarcodeReaderEventAsync()
+        public void BarcodeReaderEvent()
         {
             DependencyService.Get<IConnectionManager>().FindBluetoothPrinters(this);
         }

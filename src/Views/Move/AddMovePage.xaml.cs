@@ -8,11 +8,11 @@ namespace LordeTor.Views.Move
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddMovePage : ContentPage
     {
-        public AddMovePage(AddMoveViewModel.TypeMoveEnum MoveType)
+        public AddMovePage(AddMoveViewModel.TypeMoveEnum typeMove)
         {
             InitializeComponent();
             // All XAML bindings, including the save command, resolve against this view model.
-            BindingContext = new AddMoveViewModel(this,MoveType);
+            BindingContext = new AddMoveViewModel(this,typeMove);
 
         }
 

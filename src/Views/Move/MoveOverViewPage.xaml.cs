@@ -14,7 +14,7 @@ namespace LordeTor.Views.Move
     public partial class MoveOverViewPage : TabbedPage
     {
         public MoveOverViewModel vm { get; set; }
-        public MoveItem movelist { get; set; }
+        public MoveItem moveItem { get; set; }
         public bool IsEditable = true;
         public MoveOverViewPage(bool isEditable)
         {
@@ -24,7 +24,7 @@ namespace LordeTor.Views.Move
         }
         public void SetPage()
         {
-            vm.EditMove = movelist;
+            vm.EditMove = moveItem;
             vm.LoadData();
             vm.IsActive = true;
             vm.parentPage = this;

@@ -247,18 +247,18 @@ namespace LordeTor.Views.Print
         /// Tries to create a Connection based on the given connection type
         /// </summary>
         /// <returns>A new Connection instance</returns>
-        private Connection CreateConnection(ConnectionType connectionType, string MacAddressEntry = "", string PortNumberEntry = "9100")
+        private Connection CreateConnection(ConnectionType connectionType, string macAddress = "", string portNumber = "9100")
         {
             Connection connection;
             if (connectionType == ConnectionType.Network)
             {
-                connection = new TcpConnection(MacAddressEntry, this.GetPortNumber(PortNumberEntry));
+                connection = new TcpConnection(macAddress, this.GetPortNumber(portNumber));
             }
             else if (connectionType == ConnectionType.Bluetooth)
             {
                 try
                 {
-                    connection = DependencyService.Get<IConnectionManager>().GetBluetoothConnection(MacAddressEntry);
+                    connection = DependencyService.Get<IConnectionManager>().GetBluetoothConnection(macAddress);
                 }
                 catch (NotImplementedException)
                 {
@@ -300,17 +300,17 @@ namespace LordeTor.Views.Print
          
         class DiscoveryHandlerImplementation : DiscoveryHandler
         {
-            private DiscoveryPrinterView discoveryDemoPage;
-            public DiscoveryHandlerImplementation(DiscoveryPrinterView discoveryDemoPage)
+            private DiscoveryPrinterView discoveryPage;
+            public DiscoveryHandlerImplementation(DiscoveryPrinterView discoveryPage)
             {
-                this.discoveryDemoPage = discoveryDemoPage;
+                this.discoveryPage = discoveryPage;
             }
 
             public void DiscoveryError(string message)
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    await discoveryDemoPage.DisplayAlert("Discovery Error", message, "OK");
+                    await discoveryPage.DisplayAlert("Discovery Error", message, "OK");
                 });
             }
 
@@ -318,7 +318,7 @@ namespace LordeTor.Views.Print
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    discoveryDemoPage.SetInputEnabled(true);
+                    discoveryPage.SetInputEnabled(true);
                 });
             }
 
@@ -326,7 +326,7 @@ namespace LordeTor.Views.Print
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    discoveryDemoPage.discoveredPrinters.Add(new DiscoveredPrinterClass(printer));
+                    discoveryPage.discoveredPrinters.Add(new DiscoveredPrinterClass(printer));
                 });
             }
         }
