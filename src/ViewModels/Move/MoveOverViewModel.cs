@@ -26,7 +26,7 @@ namespace LordeTor.ViewModels.Move
         public Color HeaderBackColor { get; set; } = Color.DarkBlue;
 
 
-        public bool IsPrijem => EditMove.idType == 1;
+        public bool IsPrijem => EditMove.idType == (int)AddMoveViewModel.TypeMoveEnum.Prijem;
 
         public int? ItemAmount { get; set; } = 1;
 

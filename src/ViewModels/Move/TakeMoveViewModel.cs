@@ -72,7 +72,7 @@ namespace LordeTor.ViewModels.Move
                     return;
                 }
 
-                SelectedType = MoveTypes.Where(c => c.Id == 1).FirstOrDefault();
+                SelectedType = MoveTypes.Where(c => c.Id == (int)AddMoveViewModel.TypeMoveEnum.Prijem).FirstOrDefault();
                 EditMove.idType = SelectedType.Id;
                 OnPropertyChanged(nameof(SelectedType));
                 TypeChanged();
