@@ -17,7 +17,6 @@ namespace LordeTor.ViewModels
         public string Password { get; set; }
         public Result Result { get; set; }
         public bool isVisibleQR { get; set; }
-        readonly ApiServices _apiServices = new ApiServices();
 
         public LoginViewModel(IScannerService scannerService) : base(scannerService)
         {
@@ -39,7 +38,7 @@ namespace LordeTor.ViewModels
         {
             try
             {
-                var result = await _apiServices.LoginAsync(Username, CreatePasswordHash(Password));
+                var result = await apiServices.LoginAsync(Username, CreatePasswordHash(Password));
                 if (result != null)
                 {
                     Settings.AccessToken = result;
