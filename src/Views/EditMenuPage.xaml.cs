@@ -17,7 +17,7 @@ namespace LordeTor.Views
         private int _countSeconds = 50;
         private int _defaultSeconds = 20;
         private bool _runTimer;
-        private LordeTor.Views.Package.InventoryPage inventoryPage;
+        private InventoryPage inventoryPage;
 
         public EditMenuPage()
         {
