@@ -163,14 +163,9 @@ namespace LordeTor.ViewModels.Move
                         return;
                     }
 
-                    var isOpen = EditMove.isOpen;
-                    EditMove.isOpen = 1;
-                    EditMove.PIN = pin.Pin.Value;
-
-                    var res = await apiServices.CloseMoveItem(EditMove, Settings.AccessToken);
+                    var res = await CloseMoveItemByPin(pin.Pin.Value);
                     if (!res)
                     {
-                        EditMove.isOpen = isOpen;
                         await Application.Current.MainPage.DisplayAlert(AppResources.Msg_Warn, AppResources.Msg_ErrEnd, AppResources.Msg_Succ);
                         return;
                     }
